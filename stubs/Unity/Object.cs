@@ -214,9 +214,10 @@ namespace UnityEngine
         {
             if (destroyed) return;
             if (activeInHierarchy) Deactivate();
-            foreach (Transform child in transform.children.ToList()) child.gameObject.Kill();
+            Transform t = transform;
+            foreach (Transform child in t.children.ToList()) child.gameObject.Kill();
+            t.parentRaw?.children.Remove(t);
             foreach (Component c in components.ToList()) c.Dispose();
-            transform.parent?.children.Remove(transform);
             Loop.Live.Remove(this);
             destroyed = true;
         }
@@ -476,7 +477,7 @@ namespace UnityEngine
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         // a script copies what the engine would save of it: its public fields
-                        if (script && (!f.IsPublic || f.IsInitOnly || f.IsNotSerialized)) continue;
+                        if (script && (!f.IsPublic || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)))) continue;
                         f.SetValue(to, Remap(f.GetValue(from), map));
                     }
             }
