@@ -142,6 +142,16 @@ public static class Host
 
     private static string C(Color c) => $"({c.r:0.000}, {c.g:0.000}, {c.b:0.000})";
 
+    // a sheet's host, size and where its drawn cells lie on average
+    private static void Sheet(string kind, Renderer r)
+    {
+        Mesh mesh = r.GetComponent<MeshFilter>().sharedMesh;
+        Vector3[] v = mesh.vertices;
+        int[] t = mesh.triangles;
+        Vector3 mean = t.Length == 0 ? Vector3.zero : t.Aggregate(Vector3.zero, (s, i) => s + r.transform.TransformPoint(v[i])) / t.Length;
+        Console.WriteLine($"  {kind} on {r.transform.parent?.name ?? "(world)"}: {v.Length} vertices, {t.Length / 12} cells, mean {mean.x:0.0000}, {mean.y:0.0000}, {mean.z:0.0000}");
+    }
+
     private static void Status()
     {
         Player player = Player.m_localPlayer;
@@ -151,18 +161,13 @@ public static class Host
             Console.WriteLine($"table {Plugin.TablePrefab}: {Plugin.Table.m_pieces.Count} pieces, {Plugin.Table.m_availablePieces.Count} available; selected {Plugin.Table.GetSelectedPiece()?.name ?? "none"}");
         foreach (Paint p in Paint.Loaded.Where(p => p && p.HasData))
         {
-            Console.WriteLine($"mark {p.name} ({(p.Etched ? "etched" : "painted")}) at {p.Frame.Center} normal {p.Frame.Normal} size {p.Size:0.00} m layer {p.Layer} colour {C(p.Col)} emission {C(p.Emission)}");
             Built b = p.Drawn;
+            // the colours as drawn: the first sheet's property block
+            var drawn = new MaterialPropertyBlock();
+            b?.Strokes.FirstOrDefault(r => r)?.GetPropertyBlock(drawn);
+            Console.WriteLine($"mark {p.name} ({(p.Etched ? "etched" : "painted")}) at {p.Frame.Center} normal {p.Frame.Normal} size {p.Size:0.00} m layer {p.Layer} colour {C(drawn.GetColor("_Color"))} emission {C(drawn.GetColor("_EmissionColor"))}");
             if (b == null) { Console.WriteLine("  not traced yet"); continue; }
-            foreach (Renderer r in b.Strokes.Concat(b.Halos).Where(r => r))
-            {
-                Mesh mesh = r.GetComponent<MeshFilter>().sharedMesh;
-                Vector3[] v = mesh.vertices;
-                int[] t = mesh.triangles;
-                Vector3 mean = t.Length == 0 ? Vector3.zero : t.Aggregate(Vector3.zero, (s, i) => s + r.transform.TransformPoint(v[i])) / t.Length;
-                string kind = b.Halos.Contains(r) ? "halo" : "sheet";
-                Console.WriteLine($"  {kind} on {r.transform.parent?.name ?? "(world)"}: {v.Length} vertices, {t.Length / 12} cells, mean {mean.x:0.0000}, {mean.y:0.0000}, {mean.z:0.0000}");
-            }
+            foreach (Renderer r in b.Strokes.Concat(b.Halos).Where(r => r)) Sheet(b.Halos.Contains(r) ? "halo" : "sheet", r);
             Light l = b.Light ? b.Light.GetComponent<Light>() : null;
             if (l) Console.WriteLine($"  light range {l.range:0.00} intensity {l.intensity:0.000} colour {C(l.color)} shadows {l.shadows}");
             if (b.Benders.Count > 0) Console.WriteLine($"  benders {b.Benders.Count}");
@@ -174,6 +179,7 @@ public static class Host
                 Console.WriteLine($"  grass standing in its square: {standing}");
             }
         }
+        foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith(Trace.Prefix + "preview"))) Sheet("preview", r);
         GameObject vpo = GameObject.Find("vpo_rock");
         Renderer vr = vpo ? vpo.GetComponentInChildren<Renderer>() : null;
         if (vr) Console.WriteLine($"vpo_rock: materials {string.Join(", ", vr.sharedMaterials.Select(m => m.name))}; batching {(vpo.GetComponent<MonoBehaviour>() is Behaviour vb && vb.enabled ? "on" : "off")}");
