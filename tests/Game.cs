@@ -17,6 +17,8 @@ internal static class Game
 
     static Game()
     {
+        // the traces run on the thread pool, which the test runner's own threads also draw on
+        System.Threading.ThreadPool.SetMinThreads(16, 16);
         StartLog = Capture(Example.Host.Start);
     }
 
@@ -34,7 +36,20 @@ internal static class Game
     internal static string Run(params string[] commands)
     {
         _ = StartLog;
-        return Capture(() => { foreach (string c in commands) Example.Host.Run(c); });
+        return Capture(() => { foreach (string c in commands) Example.Host.Run(c); Settle(); });
+    }
+
+    private static readonly System.Reflection.FieldInfo Job = typeof(Paint).GetField("job", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+    /// <summary>Frames go by faster than the clock here: a trace still running on a worker is given the time it needs.</summary>
+    private static void Settle()
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (Paint.Loaded.Any(p => p && Job.GetValue(p) != null) && clock.ElapsedMilliseconds < 5000)
+        {
+            System.Threading.Thread.Sleep(5);
+            Loop.Step();
+        }
     }
 
     /// <summary>Takes every mark away, so a test starts on a clean world.</summary>
@@ -42,6 +57,7 @@ internal static class Game
     {
         _ = StartLog;
         foreach (Paint p in Paint.Loaded.ToList()) if (p) p.Delete();
+        foreach (ItemDrop item in ItemDrop.s_instances.ToList()) UnityEngine.Object.Destroy(item.gameObject);
         Loop.Step();
     }
 }

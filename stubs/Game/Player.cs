@@ -100,7 +100,9 @@ public class Player : Humanoid
             m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
             m_placementMarkerInstance.SetActive(true);
             m_placementMarkerInstance.transform.position = hit.point;
-            m_placementStatus = PlacementStatus.Valid;
+            m_placementStatus = Location.IsInsideNoBuildLocation(hit.point) ? PlacementStatus.NoBuildZone
+                : !PrivateArea.CheckAccess(hit.point, 0f, false, false) ? PlacementStatus.PrivateZone
+                : PlacementStatus.Valid;
         }
         else
         {
@@ -133,6 +135,8 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryPlacePiece(Piece piece)
     {
+        if (m_placementStatus == PlacementStatus.NoBuildZone) Message(MessageHud.MessageType.Center, "$msg_nobuildzone");
+        if (m_placementStatus == PlacementStatus.PrivateZone) Message(MessageHud.MessageType.Center, "$msg_privatezone");
         if (m_placementStatus != PlacementStatus.Valid || !m_placementGhost) return false;
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
         return true;

@@ -393,8 +393,13 @@ namespace UnityEngine
                 if (b.started && b.isActiveAndEnabled && !b.destroyed) Send(b, "Update");
             foreach (Behaviour b in Running())
                 if (b.started && b.isActiveAndEnabled && !b.destroyed) Send(b, "LateUpdate");
-            foreach (Object o in Doomed.ToList()) o.Kill();
-            Doomed.Clear();
+            // what a destroyed object's OnDestroy destroys goes in the same frame
+            while (Doomed.Count > 0)
+            {
+                List<Object> now = Doomed.ToList();
+                Doomed.Clear();
+                foreach (Object o in now) o.Kill();
+            }
             EndOfFrame?.Invoke();
         }
 
