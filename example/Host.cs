@@ -179,7 +179,8 @@ public static class Host
                 Console.WriteLine($"  grass standing in its square: {standing}");
             }
         }
-        foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith(Trace.Prefix + "preview"))) Sheet("preview", r);
+        foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith(Trace.Prefix + "preview")))
+            Sheet(r.name.Contains(" halo ") ? "preview halo" : "preview", r);
         GameObject vpo = GameObject.Find("vpo_rock");
         Renderer vr = vpo ? vpo.GetComponentInChildren<Renderer>() : null;
         if (vr) Console.WriteLine($"vpo_rock: materials {string.Join(", ", vr.sharedMaterials.Select(m => m.name))}; batching {(vpo.GetComponent<MonoBehaviour>() is Behaviour vb && vb.enabled ? "on" : "off")}");
@@ -191,6 +192,7 @@ public static class Host
             for (int i = 0; i < 4; i++) Console.WriteLine($"  {Text("Label" + i)}: {Text("Value" + i)}");
             Image swatch = panel.transform.Cast<Transform>().FirstOrDefault(t => t.name == "PotatoPainter_Swatch")?.GetComponent<Image>();
             if (swatch) Console.WriteLine($"  swatch {C(swatch.color)}");
+            Console.WriteLine($"  saved {(player.m_customData.TryGetValue("PotatoPainter.Panel", out string saved) ? saved : "nothing")}");
             foreach (Button button in panel.GetComponentsInChildren<Button>())
                 Console.WriteLine($"  button {button.GetComponentInChildren<UnityEngine.UI.Text>()?.text ?? button.GetComponentInChildren<TMP_Text>()?.text}");
         }
