@@ -181,6 +181,7 @@ public static class Host
         }
         foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith(Trace.Prefix + "preview")))
             Sheet(r.name.Contains(" halo ") ? "preview halo" : "preview", r);
+        if (ClutterSystem.instance) Console.WriteLine($"grass: {ClutterSystem.instance.Blades.Count()} blades standing; hook {(Grass.On ? "on" : "off")}");
         GameObject vpo = GameObject.Find("vpo_rock");
         Renderer vr = vpo ? vpo.GetComponentInChildren<Renderer>() : null;
         if (vr) Console.WriteLine($"vpo_rock: materials {string.Join(", ", vr.sharedMaterials.Select(m => m.name))}; batching {(vpo.GetComponent<MonoBehaviour>() is Behaviour vb && vb.enabled ? "on" : "off")}");

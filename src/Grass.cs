@@ -124,6 +124,7 @@ internal static class Grass
             // strokes don't regenerate grass.
             if (on && (had.Center - f.Center).sqrMagnitude < 1e-4f && Mathf.Abs(had.Half - size * 0.5f) < 1e-3f) return;
             areas.Remove(key);
+            list = areas.Values.ToArray();
             Reset(had);   // this chunk goes back to what the world has here
         }
         if (on)
@@ -150,8 +151,9 @@ internal static class Grass
     {
         if (!areas.TryGetValue(key, out Area had)) return;
         areas.Remove(key);
-        Reset(had);
+        // refreshed before the reset, so the regrowth no longer filters with the area taken out
         list = areas.Values.ToArray();
+        Reset(had);
     }
 
     // The game's own reset: the area's grass regenerates with the hook filtering.

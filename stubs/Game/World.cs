@@ -189,7 +189,7 @@ public static class World
         var leafTex = new Texture2D(64, 64, TextureFormat.RGBA32, true) { name = "beech_leaf" };
         leafTex.SetPixels(Enumerable.Range(0, 64 * 64).Select(i => new Color(0.3f, 0.5f, 0.2f, (i / 64 / 8 + i % 64 / 8) % 2 == 0 ? 1f : 0f)).ToArray());
         leafTex.Apply();
-        Material bark = Mat("Custom/Vegetation", new Color(0.5f, 0.45f, 0.4f), Vegetation(0.04f, 0f));
+        Material bark = Mat("Custom/Vegetation", new Color(0.5f, 0.45f, 0.4f), Vegetation(0.12f, 0f));
         Material leaves = Mat("Custom/Vegetation", new Color(0.4f, 0.6f, 0.3f), Vegetation(0.04f, 0.3f));
         leaves.mainTexture = leafTex;
         Mesh trunk = Mesh(Cylinder(0.3f, 6f, 12, 12));

@@ -125,6 +125,7 @@ namespace UnityEngine
             bool rect = components.Any(t => typeof(RectTransform).IsAssignableFrom(t));
             Transform t = rect ? new RectTransform() : new Transform();
             t.go = this;
+            tf = t;
             this.components.Add(t);
             Loop.Live.Add(this);
             foreach (Type c in components)
@@ -133,7 +134,8 @@ namespace UnityEngine
         internal GameObject(bool bare) { if (!bare) throw new ArgumentException(); Loop.Live.Add(this); }
 
         public static GameObject Find(string name) => Loop.Live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        public Transform transform => (Transform)components[0];
+        internal Transform tf;
+        public Transform transform => tf;
         public GameObject gameObject => this;
         public bool activeSelf => self;
         public bool activeInHierarchy => self && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
@@ -217,7 +219,9 @@ namespace UnityEngine
             Transform t = transform;
             foreach (Transform child in t.children.ToList()) child.gameObject.Kill();
             t.parentRaw?.children.Remove(t);
-            foreach (Component c in components.ToList()) c.Dispose();
+            // the transform goes last, so the object still stands in its place while its scripts see it off
+            foreach (Component c in components.Where(c => c is not Transform).ToList()) c.Dispose();
+            t.Dispose();
             Loop.Live.Remove(this);
             destroyed = true;
         }
@@ -456,7 +460,7 @@ namespace UnityEngine
                     n = (Component)c.Fresh();
                     n.awoken = n.started = false;
                     if (n is Behaviour b) b.enableSent = false;
-                    if (n is Transform t) { t.parentRaw = null; t.children = new List<Transform>(); }
+                    if (n is Transform t) { t.parentRaw = null; t.children = new List<Transform>(); copy.tf = t; }
                 }
                 n.go = copy;
                 copy.components.Add(n);
