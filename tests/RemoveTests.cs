@@ -25,7 +25,7 @@ public class RemoveTests
         Game.Run("look 0 1.6 0 0.3 1.2 3.75", "remove", "wait 0.1");
         Assert.Empty(Marks);
         Assert.Equal(new[] { "Coal x1", "Coal x1", "Resin x1" }, Dropped);
-        Assert.Empty(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name.StartsWith("PotatoPainter etch")));
+        Assert.DoesNotContain(Object.FindObjectsOfType<MeshRenderer>(), r => r.name.StartsWith("PotatoPainter etch"));
     }
 
     [Fact]
@@ -94,12 +94,12 @@ public class UnlockTests
         Assert.Equal(130 - 24, Plugin.Table.m_availablePieces.Count);
         Assert.Contains("[Center] You haven't unlocked this symbol yet",
             Game.Run("select symbol_ravens etched", "look 0 1.6 0 0.3 1.2 3.75", "wait 0.5", "place", "wait 1"));
-        Assert.Empty(Paint.Loaded.Where(p => p && p.HasData));
+        Assert.DoesNotContain(Paint.Loaded, p => p && p.HasData);
         Game.Run("defeat Eikthyr", "menu open", "menu close");
         Assert.Equal(130 - 16, Plugin.Table.m_availablePieces.Count);
         Assert.Contains(Plugin.Table.m_availablePieces, p => p.name == "potato_etch_symbol_ravens");
         Game.Run("wait 0.5", "place", "wait 1");
-        Assert.Single(Paint.Loaded.Where(p => p && p.HasData));
+        Assert.Single(Paint.Loaded, p => p && p.HasData);
         ZoneSystem.instance.m_globalKeys.Clear();
         Player.m_localPlayer.UpdateAvailablePiecesList();
     }

@@ -30,6 +30,8 @@ public class StartTests
         ItemDrop.SharedData shared = tool.GetComponent<ItemDrop>().m_itemData.m_shared;
         Assert.Equal("Rúnakefli", Localization.instance.Localize(shared.m_name));
         Assert.Same(Plugin.Table, shared.m_buildPieces);
+        // the clone has its own copy of the hammer's data
+        Assert.Equal("$item_hammer", ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
         Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.gameObject == tool);
         Assert.Equal("$piece_workbench", recipe.m_craftingStation.m_name);
         Assert.Equal(new[] { "HardAntler 1/0", "ElderBark 5/2", "Raspberry 10/3", "Blueberries 10/3", "WitheredBone 3/1" },

@@ -405,6 +405,7 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public Canvas rootCanvas { get { Canvas top = this; for (Transform t = transform.parent; t is not null; t = t.parent) { var c = t.GetComponent<Canvas>(); if (c) top = c; } return top; } }
+        // layout is worked out whenever a rect is read, so there is nothing left to bring up to date
         public static void ForceUpdateCanvases() { }
     }
 }
