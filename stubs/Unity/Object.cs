@@ -65,7 +65,8 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null)
             {
-                var copy = (T)Clone.Shallow(original);
+                // a material copies its properties; other assets copy their fields
+                var copy = original is Material m ? (T)(Object)new Material(m) : (T)Clone.Shallow(original);
                 copy.id = ++lastId;
                 copy.name = original.name + "(Clone)";
                 lock (made) made.Add(new WeakReference<Object>(copy));

@@ -145,7 +145,7 @@ namespace UnityEngine.UI
                 g.transform.SetParent(parent, false);
                 var r = (RectTransform)g.transform;
                 r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one; r.sizeDelta = Vector2.zero;
-                if (sprite != null || name != "Fill Area" && name != "Handle Slide Area") g.AddComponent<Image>().sprite = sprite;
+                if (sprite != null) g.AddComponent<Image>().sprite = sprite;
                 return g;
             }
             Part("Background", root.transform, resources.background);
