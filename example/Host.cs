@@ -165,7 +165,7 @@ public static class Host
             // the colours as drawn: the first sheet's property block
             var drawn = new MaterialPropertyBlock();
             b?.Strokes.FirstOrDefault(r => r)?.GetPropertyBlock(drawn);
-            Console.WriteLine($"mark {p.name} ({(p.Etched ? "etched" : "painted")}) at {p.Frame.Center} normal {p.Frame.Normal} size {p.Size:0.00} m layer {p.Layer} colour {C(drawn.GetColor("_Color"))} emission {C(drawn.GetColor("_EmissionColor"))}");
+            Console.WriteLine($"mark {p.name} ({(p.Etched ? "etched" : "painted")}) at {p.Frame.Center} normal {p.Frame.Normal} up {p.Frame.Up} size {p.Size:0.00} m layer {p.Layer} colour {C(drawn.GetColor("_Color"))} emission {C(drawn.GetColor("_EmissionColor"))}");
             if (b == null) { Console.WriteLine("  not traced yet"); continue; }
             foreach (Renderer r in b.Strokes.Concat(b.Halos).Where(r => r)) Sheet(b.Halos.Contains(r) ? "halo" : "sheet", r);
             Light l = b.Light ? b.Light.GetComponent<Light>() : null;

@@ -52,6 +52,13 @@ internal static class Game
         }
     }
 
+    /// <summary>The placed marks that have loaded.</summary>
+    internal static Paint[] Marks => Paint.Loaded.Where(p => p && p.HasData).ToArray();
+
+    /// <summary>Selects, aims from the eye at the target, places and lets the trace finish.</summary>
+    internal static string Place(string art, string kind, string eyeAndTarget) =>
+        Run($"select {art} {kind}", $"look {eyeAndTarget}", "wait 0.5", "place", "wait 1");
+
     /// <summary>Takes every mark away, so a test starts on a clean world.</summary>
     internal static void Clean()
     {

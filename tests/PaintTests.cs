@@ -9,11 +9,7 @@ namespace Tests;
 public class PaintTests
 {
     private static float Round(float f) => Mathf.Round(f * 1000f) / 1000f;
-    private static Paint[] Marks => Paint.Loaded.Where(p => p && p.HasData).ToArray();
 
-    /// <summary>Selects, aims from the eye at the target, places and lets the trace finish.</summary>
-    private static string Place(string art, string kind, string eyeAndTarget) =>
-        Game.Run($"select {art} {kind}", $"look {eyeAndTarget}", "wait 0.5", "place", "wait 1");
 
     [Fact]
     public void PreviewFollowsTheEyeAndRefusesWhatCantBePlaced()
@@ -24,19 +20,19 @@ public class PaintTests
         Game.Run("look 0 1.6 0 -0.5 1 3.75", "wait 0.3");
         Assert.Contains("mean -0.5000, 1.0000, 3.7461", Game.Run("status"));
 
-        Assert.Contains("[Center] Too far away to paint", Place("elder_ansuz", "painted", "0 1.6 0 12 0 0"));
-        Assert.Empty(Marks);
-        Place("elder_ansuz", "painted", "0 1.6 0 0.3 1.2 3.75");
-        Assert.Contains("[Center] Already painted there", Place("elder_ansuz", "painted", "0 1.6 0 0.3 1.2 3.75"));
-        Assert.Single(Marks);
+        Assert.Contains("[Center] Too far away to paint", Game.Place("elder_ansuz", "painted", "0 1.6 0 12 0 0"));
+        Assert.Empty(Game.Marks);
+        Game.Place("elder_ansuz", "painted", "0 1.6 0 0.3 1.2 3.75");
+        Assert.Contains("[Center] Already painted there", Game.Place("elder_ansuz", "painted", "0 1.6 0 0.3 1.2 3.75"));
+        Assert.Single(Game.Marks);
     }
 
     [Fact]
     public void PaintLandsOnWallRockTreeAndGroundAndStacks()
     {
         Game.Clean();
-        Place("elder_fehu", "painted", "0 1.6 0 0.3 1.2 3.75");
-        Paint wall = Marks.Single();
+        Game.Place("elder_fehu", "painted", "0 1.6 0 0.3 1.2 3.75");
+        Paint wall = Game.Marks.Single();
         Assert.Equal(new Vector3(0.3f, 1.2f, 3.75f), wall.Frame.Center);
         Assert.Equal(0, wall.Layer);
         Assert.Equal("stone_wall", wall.CenterHost.name);
@@ -48,16 +44,16 @@ public class PaintTests
         Color drawn = block.GetColor("_Color");
         Assert.Equal((Look.RedOchre.r, Look.RedOchre.g, Look.RedOchre.b), (Round(drawn.r), Round(drawn.g), Round(drawn.b)));
 
-        Place("elder_fehu", "painted", "0 1.6 0 0.5 1.3 3.75");
-        Assert.Equal(1, Marks.Last().Layer);
+        Game.Place("elder_fehu", "painted", "0 1.6 0 0.5 1.3 3.75");
+        Assert.Equal(1, Game.Marks.Last().Layer);
 
-        Place("elder_fehu", "painted", "0 1.6 0 -2.7 0.5 0");
-        Place("elder_fehu", "painted", "0 1.6 0 3 1.5 4.5");
-        Place("elder_fehu", "painted", "0 1.6 0 1 0 1");
-        Assert.Equal(new[] { "stone_wall", "stone_wall", "rock", "Beech1", "Heightmap" }, Marks.Select(p => p.CenterHost.root.name));
-        Assert.True(Marks[3].Frame.Tree);
-        Assert.True(Marks[4].Drawn.OnGround);
-        Assert.All(Marks, p => Assert.True(p.Drawn.Sheets > 0));
+        Game.Place("elder_fehu", "painted", "0 1.6 0 -2.7 0.5 0");
+        Game.Place("elder_fehu", "painted", "0 1.6 0 3 1.5 4.5");
+        Game.Place("elder_fehu", "painted", "0 1.6 0 1 0 1");
+        Assert.Equal(new[] { "stone_wall", "stone_wall", "rock", "Beech1", "Heightmap" }, Game.Marks.Select(p => p.CenterHost.root.name));
+        Assert.True(Game.Marks[3].Frame.Tree);
+        Assert.True(Game.Marks[4].Drawn.OnGround);
+        Assert.All(Game.Marks, p => Assert.True(p.Drawn.Sheets > 0));
     }
 
     [Fact]
@@ -65,8 +61,8 @@ public class PaintTests
     {
         Game.Clean();
         Game.Run("day 0", "sun off", "bloom on");
-        Place("elder_fehu", "etched", "0 1.6 0 -1 1.2 3.75");
-        Paint mark = Marks.Single();
+        Game.Place("elder_fehu", "etched", "0 1.6 0 -1 1.2 3.75");
+        Paint mark = Game.Marks.Single();
         Assert.Single(mark.Drawn.Halos);
         Light light = mark.Drawn.Light.GetComponent<Light>();
         Assert.Equal(mark.Size * RuneLight.RangePerSize, light.range);
@@ -95,8 +91,8 @@ public class PaintTests
     {
         Game.Clean();
         var rock = GameObject.Find("rock");
-        Place("elder_fehu", "painted", "-1.5 1.6 0 -2.35 0 0");
-        Paint mark = Marks.Single();
+        Game.Place("elder_fehu", "painted", "-1.5 1.6 0 -2.35 0 0");
+        Paint mark = Game.Marks.Single();
         Assert.Equal(new[] { "Heightmap", "rock" }, mark.Drawn.Strokes.Select(s => s.transform.parent.name));
         rock.SetActive(false);
         Game.Run("wait 3");

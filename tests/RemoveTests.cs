@@ -7,23 +7,20 @@ namespace Tests;
 
 public class RemoveTests
 {
-    private static Paint[] Marks => Paint.Loaded.Where(p => p && p.HasData).ToArray();
-    private static string Place(string art, string kind, string eyeAndTarget) =>
-        Game.Run($"select {art} {kind}", $"look {eyeAndTarget}", "wait 0.5", "place", "wait 1");
     private static string[] Dropped => ItemDrop.s_instances.Where(i => i).Select(i => $"{i.name} x{i.m_itemData.m_stack}").OrderBy(n => n).ToArray();
 
     [Fact]
     public void RemoveTakesTheAimedMarkAndGivesItsCostBack()
     {
         Game.Clean();
-        Place("elder_gebo", "painted", "0 1.6 0 0.3 1.2 3.75");
-        Place("elder_gebo", "etched", "0 1.6 0 -1 1.2 3.75");
+        Game.Place("elder_gebo", "painted", "0 1.6 0 0.3 1.2 3.75");
+        Game.Place("elder_gebo", "etched", "0 1.6 0 -1 1.2 3.75");
         Assert.Contains("[TopLeft] Paint removed", Game.Run("remove", "wait 0.1"));
         Assert.Equal(new[] { "Coal x1", "Resin x1" }, Dropped);
-        Paint left = Marks.Single();
+        Paint left = Game.Marks.Single();
         Assert.False(left.Etched);
         Game.Run("look 0 1.6 0 0.3 1.2 3.75", "remove", "wait 0.1");
-        Assert.Empty(Marks);
+        Assert.Empty(Game.Marks);
         Assert.Equal(new[] { "Coal x1", "Coal x1", "Resin x1" }, Dropped);
         Assert.DoesNotContain(Object.FindObjectsOfType<MeshRenderer>(), r => r.name.StartsWith("PotatoPainter etch"));
     }
@@ -32,36 +29,36 @@ public class RemoveTests
     public void RemoveIsRefusedInNoBuildZonesWardsAndForPiecesThatCantGo()
     {
         Game.Clean();
-        Place("elder_gebo", "painted", "0 1.6 0 0.3 1.2 3.75");
+        Game.Place("elder_gebo", "painted", "0 1.6 0 0.3 1.2 3.75");
         Game.Run("nobuild 0 0 4 2");
         Assert.Contains("[Center] A mighty force prevents building here", Game.Run("remove", "wait 0.1"));
         Object.DestroyImmediate(GameObject.Find("location"));
         Game.Run("ward 0 0 4 3");
         Assert.Contains("[Center] This area is protected", Game.Run("remove", "wait 0.1"));
         Object.DestroyImmediate(GameObject.Find("guard_stone"));
-        Marks.Single().GetComponent<Piece>().m_canBeRemoved = false;
+        Game.Marks.Single().GetComponent<Piece>().m_canBeRemoved = false;
         Assert.Contains("[Center] This can't be removed right now", Game.Run("remove", "wait 0.1"));
-        Assert.Single(Marks);
+        Assert.Single(Game.Marks);
         Assert.Empty(Dropped);
-        Marks.Single().GetComponent<Piece>().m_canBeRemoved = true;
+        Game.Marks.Single().GetComponent<Piece>().m_canBeRemoved = true;
         Game.Run("remove", "wait 0.1");
-        Assert.Empty(Marks);
+        Assert.Empty(Game.Marks);
     }
 
     [Fact]
     public void RemovePicksTheTopLayerThenTheNearestCentre()
     {
         Game.Clean();
-        Place("elder_gebo", "painted", "0 1.6 0 0.3 1.2 3.75");
-        Place("elder_jera", "painted", "0 1.6 0 0.5 1.2 3.75");
-        Place("elder_laguz", "painted", "0 1.6 0 -1 1.2 3.75");
-        Place("elder_dagaz", "painted", "0 1.6 0 -1.5 1.2 3.75");
+        Game.Place("elder_gebo", "painted", "0 1.6 0 0.3 1.2 3.75");
+        Game.Place("elder_jera", "painted", "0 1.6 0 0.5 1.2 3.75");
+        Game.Place("elder_laguz", "painted", "0 1.6 0 -1 1.2 3.75");
+        Game.Place("elder_dagaz", "painted", "0 1.6 0 -1.5 1.2 3.75");
         // the lower mark is under the aim, but the one stacked on it goes first
         Game.Run("look 0 1.6 0 0.3 1.2 3.75", "remove", "wait 0.1");
-        Assert.DoesNotContain(Marks, p => p.Rune.Art == "elder_jera");
+        Assert.DoesNotContain(Game.Marks, p => p.Rune.Art == "elder_jera");
         // two on one layer: the nearer centre goes
         Game.Run("look 0 1.6 0 -1.2 1.2 3.75", "remove", "wait 0.1");
-        Assert.Equal(new[] { "elder_gebo", "elder_dagaz" }, Marks.Select(p => p.Rune.Art));
+        Assert.Equal(new[] { "elder_gebo", "elder_dagaz" }, Game.Marks.Select(p => p.Rune.Art));
     }
 
     [Fact]
@@ -75,11 +72,11 @@ public class RemoveTests
         var lid = new GameObject("lid") { layer = crate.layer };
         lid.transform.SetParent(crate.transform, false);
         lid.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 1f);
-        Place("elder_gebo", "painted", "0 1.6 0 -1 0.5 -1.5");
-        Place("elder_jera", "painted", "0 1.6 0 1 0 1");
-        Assert.Equal("crate", Marks.First().CenterHost.name);
+        Game.Place("elder_gebo", "painted", "0 1.6 0 -1 0.5 -1.5");
+        Game.Place("elder_jera", "painted", "0 1.6 0 1 0 1");
+        Assert.Equal("crate", Game.Marks.First().CenterHost.name);
         Game.Run("destroy crate");
-        Assert.Equal(new[] { "elder_jera" }, Marks.Select(p => p.Rune.Art));
+        Assert.Equal(new[] { "elder_jera" }, Game.Marks.Select(p => p.Rune.Art));
     }
 }
 

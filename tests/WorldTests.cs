@@ -7,9 +7,6 @@ namespace Tests;
 
 public class WorldTests
 {
-    private static Paint[] Marks => Paint.Loaded.Where(p => p && p.HasData).ToArray();
-    private static string Place(string art, string kind, string eyeAndTarget) =>
-        Game.Run($"select {art} {kind}", $"look {eyeAndTarget}", "wait 0.5", "place", "wait 1");
     private static int Blades(Vector3 center, float half) =>
         ClutterSystem.instance.Blades.Count(b => Mathf.Abs(b.x - center.x) <= half && Mathf.Abs(b.z - center.z) <= half);
     private static Vector3 Mean(Renderer r)
@@ -28,11 +25,11 @@ public class WorldTests
         Vector3 spot = new Vector3(-1.5f, 0f, -1.5f);
         int before = Blades(spot, 0.3f);
         Assert.True(before > 0);
-        Place("elder_sowilo", "painted", "0 1.6 0 -1.5 0 -1.5");
+        Game.Place("elder_sowilo", "painted", "0 1.6 0 -1.5 0 -1.5");
         Game.Run("look 0 1.6 0 0.3 1.2 3.75", "wait 1");   // the ghost's own cut goes with the aim
         Assert.True(Grass.Hooked);
         Assert.Equal(0, Blades(spot, 0.3f));
-        Marks.Single().Delete();
+        Game.Marks.Single().Delete();
         Game.Run("wait 1");
         Assert.Equal(before, Blades(spot, 0.3f));
         Assert.True(Grass.On);
@@ -65,8 +62,8 @@ public class WorldTests
     public void GroundSheetsKeepToTheTessellatedTerrain()
     {
         Game.Clean();
-        Place("elder_sowilo", "painted", "0 1.6 0 1 0 1");
-        Renderer sheet = Marks.Single().Drawn.Strokes.Single();
+        Game.Place("elder_sowilo", "painted", "0 1.6 0 1 0 1");
+        Renderer sheet = Game.Marks.Single().Drawn.Strokes.Single();
         float near = Mean(sheet).y;
         Game.Run("look 0 1.6 -25 1 0 1", "wait 0.2");
         float far = Mean(sheet).y;
@@ -90,8 +87,8 @@ public class WorldTests
     public void MarksOnSwayingPlantsBendWithThem()
     {
         Game.Clean();
-        Place("elder_sowilo", "painted", "0 1.6 0 3 1.5 4.5");
-        Paint mark = Marks.Single();
+        Game.Place("elder_sowilo", "painted", "0 1.6 0 3 1.5 4.5");
+        Paint mark = Game.Marks.Single();
         Renderer sheet = mark.Drawn.Strokes.First();
         Assert.NotEmpty(mark.Drawn.Benders);
         Vector3 was = Mean(sheet);
@@ -107,15 +104,15 @@ public class WorldTests
         var vpo = GameObject.Find("vpo_rock");
         Renderer r = vpo.GetComponentInChildren<Renderer>();
         Material own = r.sharedMaterial;
-        Place("elder_sowilo", "painted", "0 1.6 0 0 0.75 -3.25");
-        Place("elder_sowilo", "painted", "0 1.6 0 0.5 1.1 -3.25");
+        Game.Place("elder_sowilo", "painted", "0 1.6 0 0 0.75 -3.25");
+        Game.Place("elder_sowilo", "painted", "0 1.6 0 0.5 1.1 -3.25");
         Game.Run("look 0 1.6 0 0.3 1.2 3.75", "wait 0.2");
         Assert.Equal(0f, r.sharedMaterial.GetFloat("_RippleDistance"));
         Assert.False(vpo.GetComponent<ValheimPerformanceOptimizations.Patches.IndirectRendering.VPOBatchedPrefab>().enabled);
-        Marks[0].Delete();
+        Game.Marks[0].Delete();
         Game.Run("wait 2");
         Assert.NotSame(own, r.sharedMaterial);     // the other mark still holds it
-        Marks[0].Delete();
+        Game.Marks[0].Delete();
         Game.Run("wait 0.5");
         Assert.NotSame(own, r.sharedMaterial);
         Game.Run("wait 0.6");
@@ -127,8 +124,8 @@ public class WorldTests
     public void ShadowSettingRemakesTheLights()
     {
         Game.Clean();
-        Place("elder_sowilo", "etched", "0 1.6 0 -1 1.2 3.75");
-        Paint mark = Marks.Single();
+        Game.Place("elder_sowilo", "etched", "0 1.6 0 -1 1.2 3.75");
+        Paint mark = Game.Marks.Single();
         Assert.Equal(LightShadows.None, mark.Drawn.Light.GetComponent<Light>().shadows);
         Game.Run("shadows on");
         Assert.Equal(LightShadows.Soft, mark.Drawn.Light.GetComponent<Light>().shadows);

@@ -77,7 +77,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 
@@ -86,7 +85,6 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public string Section, Key, Description;
-        public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -104,7 +102,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
         internal ConfigEntry(T value) { this.value = value; DefaultValue = value; }
     }
 
@@ -119,6 +116,5 @@ namespace BepInEx.Configuration
             return e;
         }
         public ConfigEntryBase this[string section, string key] => entries[(section, key)];
-        public IEnumerable<ConfigEntryBase> Entries => entries.Values;
     }
 }

@@ -33,7 +33,6 @@ public class ItemDrop : MonoBehaviour
         public string m_description = "";
         public Sprite[] m_icons = new Sprite[0];
         public PieceTable m_buildPieces;
-        public int m_maxStackSize = 1;
     }
 
     [Serializable]
@@ -41,7 +40,6 @@ public class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
-        public GameObject m_dropPrefab;
     }
 
     public ItemData m_itemData = new ItemData();

@@ -36,13 +36,10 @@ public class ZDO
     public void Set(int key, int v) => values[key] = v;
     public void Set(int key, float v) => values[key] = v;
     public void Set(int key, Vector3 v) => values[key] = v;
-    public void Set(int key, string v) => values[key] = v;
     public int GetInt(int key, int none = 0) => Get(key, none);
     public float GetFloat(int key, float none = 0f) => Get(key, none);
     public Vector3 GetVec3(int key, Vector3 none) => Get(key, none);
-    public string GetString(int key, string none = "") => Get(key, none);
     public void SetPosition(Vector3 p) => position = p;
-    public Vector3 GetPosition() => position;
     public bool IsOwner() => m_owner == ZDOMan.SessionID;
     public void SetOwner(long owner) => m_owner = owner;
 }

@@ -163,7 +163,6 @@ public static class World
         g.layer = LayerMask.NameToLayer("item");
         ItemDrop drop = g.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-        drop.m_itemData.m_shared.m_maxStackSize = 50;
         var icon = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = name };
         drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f)) };
         Model(g, "attach", mesh, Mat("Custom/Creature", color), Vector3.zero);

@@ -43,7 +43,6 @@ namespace UnityEngine
 
         /// <summary>Destroyed at the end of the frame.</summary>
         public static void Destroy(Object o) { if (o) Loop.Doomed.Add(o); }
-        public static void Destroy(Object o, float t) => Destroy(o);
         public static void DestroyImmediate(Object o) { if (o) o.Kill(); }
         internal virtual void Kill() => destroyed = true;
 
@@ -56,7 +55,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Make(original, null, false, t => { t.position = position; t.rotation = rotation; });
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             Make(original, parent, worldPositionStays, null);
         private static T Make<T>(T original, Transform parent, bool worldPositionStays, Action<Transform> place) where T : Object
@@ -94,17 +92,12 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Loop.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object
-        {
-            if (typeof(Component).IsAssignableFrom(typeof(T)) || typeof(T) == typeof(GameObject))
-                return Loop.Live.SelectMany(g => typeof(T) == typeof(GameObject) ? new[] { g as T } : g.GetComponents<T>()).ToArray();
-            return Object.Loaded<T>().ToArray();
-        }
+        /// <summary>The loaded assets of a type, such as materials.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Loaded<T>().ToArray();
     }
 
     public class ScriptableObject : Object
@@ -290,8 +283,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentRaw; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentRaw is not null) t = t.parentRaw; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void SetAsFirstSibling() { if (parentRaw is null) return; parentRaw.children.Remove(this); parentRaw.children.Insert(0, this); }
 
@@ -326,7 +317,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
         public void LookAt(Vector3 target) { if ((target - position).sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(target - position); }
 
         public bool IsChildOf(Transform t)
@@ -335,7 +325,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             bool before = go.activeInHierarchy;
@@ -366,15 +355,12 @@ namespace UnityEngine
         public static float deltaTime = 1f / 30f;
         public static int frameCount;
         public static float timeSinceLevelLoad => time;
-        public static float realtimeSinceStartup => time;
     }
 
     public static class Random
     {
         private static readonly System.Random rng = new System.Random(7);
         public static float value { get { lock (rng) return (float)rng.NextDouble(); } }
-        public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) { lock (rng) return max > min ? rng.Next(min, max) : min; }
     }
 
     /// <summary>Stand-in only: the frame loop that the engine runs. The example and the tests step it.</summary>

@@ -36,7 +36,6 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         internal override (Vector3, Vector3, Vector3)[] Triangles()
         {
             if (!sharedMesh) return new (Vector3, Vector3, Vector3)[0];
@@ -49,14 +48,13 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Rigidbody : Component { public bool isKinematic; }
+    public sealed class Rigidbody : Component { }
 
     public struct RaycastHit
     {
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public static class Physics

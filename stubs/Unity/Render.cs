@@ -17,7 +17,6 @@ namespace UnityEngine
         private List<int[]> subMeshes = new List<int[]> { new int[0] };
         public Bounds bounds;
         public bool isReadable = true;
-        public bool dynamic;
 
         private static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
         public Vector3[] vertices { get => Copy(vertices_); set => vertices_ = Copy(value); }
@@ -26,14 +25,13 @@ namespace UnityEngine
         public Vector2[] uv2 { get => Copy(uv2_); set => uv2_ = Copy(value); }
         public Color[] colors { get => Copy(colors_); set => colors_ = Copy(value); }
         public int vertexCount => vertices_.Length;
-        public int subMeshCount { get => subMeshes.Count; set { while (subMeshes.Count < value) subMeshes.Add(new int[0]); subMeshes.RemoveRange(value, subMeshes.Count - value); } }
+        public int subMeshCount => subMeshes.Count;
         public int[] triangles
         {
             get => subMeshes.SelectMany(s => s).ToArray();
             set { subMeshes = new List<int[]> { Copy(value) }; RecalculateBounds(); }
         }
         public int[] GetTriangles(int sub) => Copy(subMeshes[sub]);
-        public void SetTriangles(int[] tris, int sub) { subMeshCount = Math.Max(subMeshCount, sub + 1); subMeshes[sub] = Copy(tris); RecalculateBounds(); }
         public void RecalculateBounds()
         {
             if (vertices_.Length == 0) { bounds = new Bounds(); return; }
@@ -54,7 +52,8 @@ namespace UnityEngine
         }
         // tangents only matter to drawing, which the stand-in doesn't do
         public void RecalculateTangents() { }
-        public void MarkDynamic() => dynamic = true;
+        // a hint to the drawing, which the stand-in doesn't do
+        public void MarkDynamic() { }
     }
 
     public sealed class Shader : Object
@@ -112,7 +111,6 @@ namespace UnityEngine
         private readonly List<string> keywords = new List<string>();
         public Shader shader;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags;
-        public int renderQueue = 2000;
 
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
@@ -122,11 +120,9 @@ namespace UnityEngine
             foreach (var kv in source.props.values) props.values[kv.Key] = kv.Value;
             keywords.AddRange(source.keywords);
             globalIlluminationFlags = source.globalIlluminationFlags;
-            renderQueue = source.renderQueue;
         }
 
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => props.HasProperty(name);
         public bool HasProperty(int id) => props.HasProperty(id);
         public void SetFloat(string name, float v) => props.SetFloat(name, v);
@@ -141,13 +137,11 @@ namespace UnityEngine
         public Texture GetTexture(string name) => props.GetTexture(name);
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); keywords.AddRange(value); } }
     }
 
     public sealed class MaterialPropertyBlock : Properties
     {
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
     }
 
@@ -189,7 +183,6 @@ namespace UnityEngine
         public bool isReadable = true;
         public TextureFormat format;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear = false)
         {
             this.format = format;
@@ -393,7 +386,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 65f;
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
     }
 

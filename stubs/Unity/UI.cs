@@ -59,7 +59,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> listeners = new List<Action>();
         public void AddListener(Action a) => listeners.Add(a);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
     }
 
@@ -99,7 +98,7 @@ namespace UnityEngine.UI
 
     public class Text : Graphic { public string text = ""; }
 
-    public class Selectable : UIBehaviour { public bool interactable = true; }
+    public class Selectable : UIBehaviour { }
 
     public class Button : Selectable
     {
@@ -127,7 +126,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class LayoutElement : UIBehaviour { public float preferredWidth = -1, preferredHeight = -1; }
+    public class LayoutElement : UIBehaviour { }
     public class ContentSizeFitter : UIBehaviour { }
 
     public static class DefaultControls
