@@ -146,14 +146,19 @@ internal static class Ground
         Vector3 camPos = cam.transform.position;
         bool tessOn = Shader.IsKeywordEnabled("TESSELATION_ON");
         if (!force && s.LastFrame == Time.frameCount) return;
-        // A move under 1 cm (sqrMagnitude below 1e-4) counts as unchanged.
-        if (!force && tessOn == s.LastTess && (camPos - s.LastCam).sqrMagnitude < 1e-4f) return;
-        s.LastCam = camPos;
-        s.LastTess = tessOn;
-        s.LastFrame = Time.frameCount;
         Material m = MaterialInstance(s.Hm);
         float tessAmount = m && m.HasProperty("_Tess") ? m.GetFloat("_Tess") : 4f;
         float water = m && m.HasProperty("_WaterLevel") ? m.GetFloat("_WaterLevel") : 30f;
+        Texture2D mask = PaintMask(s.Hm);
+        // A missing mask stamps as 0.
+        uint maskStamp = mask ? (uint)mask.updateCount : 0;
+        // A move under 1 cm (sqrMagnitude below 1e-4) counts as unchanged, while the mask, water
+        // level and tessellation amount stay the same.
+        if (!force && tessOn == s.LastTess && (camPos - s.LastCam).sqrMagnitude < 1e-4f && tessAmount == s.LastTessAmount
+            && water == s.LastWater && maskStamp == s.LastMask) return;
+        s.LastCam = camPos;
+        s.LastTess = tessOn;
+        s.LastFrame = Time.frameCount;
         // A new array each time, because it is kept as LastFactors. Filling the old array in place
         // would make Same always report a match.
         float[] factors = new float[s.Tris.Count * 3];
@@ -166,9 +171,6 @@ internal static class Ground
             factors[3 * i + 2] = Factor(c.P2, camPos);
             if (Flat(c.P0, camPos) >= 100f || Flat(c.P1, camPos) >= 100f || Flat(c.P2, camPos) >= 100f) near = false;
         }
-        Texture2D mask = PaintMask(s.Hm);
-        // A missing mask stamps as 0.
-        uint maskStamp = mask ? (uint)mask.updateCount : 0;
         // Skips only when every corner was within 100 m both now and last time. Inside that radius
         // the distance fade in Offset is zero, so the camera affects the result only through the
         // factors compared here. Farther out, any camera move changes the fade.

@@ -26,6 +26,8 @@ namespace PotatoPainter
             AccessTools.MethodDelegate<Func<BuildUi, GameObject>>(AccessTools.Method(typeof(BuildUi), "GetCurrentTagButton"), null, true);
         private static GameObject panel;
         private static Hud owner;
+        // Set when building or showing threw: the panel stays off until a new Hud comes.
+        private static bool off;
         private static TMP_Text title;
         private static Image swatch;
         private static GameObject lightButton;
@@ -53,6 +55,8 @@ namespace PotatoPainter
             }
             try
             {
+                if (off && owner == hud) return;
+                off = false;
                 // A new Hud instance means the old panel belonged to its hierarchy, so the panel
                 // is rebuilt under the new one.
                 if (panel == null || owner != hud) Build(hud);
@@ -80,6 +84,7 @@ namespace PotatoPainter
                 if (panel != null) UnityEngine.Object.Destroy(panel);
                 panel = null;
                 owner = hud;
+                off = true;
             }
         }
 
@@ -233,6 +238,9 @@ namespace PotatoPainter
             if (panel != null) UnityEngine.Object.Destroy(panel);
             panel = null;
             owner = hud;
+            // The strips' textures and sprites are assets, which destroying the panel leaves behind.
+            foreach (Row old in rows)
+                if (old != null && old.Strip != null) { UnityEngine.Object.Destroy(old.Sprite); UnityEngine.Object.Destroy(old.Strip); }
 
             // The panel hangs off the build menu and copies the piece description's text style.
             RectTransform window = hud.m_buildUi != null ? hud.m_buildUi.transform as RectTransform : null;
@@ -357,7 +365,7 @@ namespace PotatoPainter
             rect.anchorMax = new Vector2(1f, 0.8f);
             rect.offsetMin = rect.offsetMax = Vector2.zero;
             row.StripImage = strip.AddComponent<Image>();
-            row.StripImage.sprite = Sprite.Create(row.Strip, new Rect(0f, 0f, StripWidth, 1f), new Vector2(0.5f, 0.5f));
+            row.StripImage.sprite = row.Sprite = Sprite.Create(row.Strip, new Rect(0f, 0f, StripWidth, 1f), new Vector2(0.5f, 0.5f));
             // The track image is disabled, so the strip has to take pointer hits for presses on
             // the bar to reach the slider.
             row.StripImage.raycastTarget = true;
@@ -439,6 +447,7 @@ namespace PotatoPainter
             internal Slider Slider;
             internal Texture2D Strip;
             internal Image StripImage;
+            internal Sprite Sprite;
         }
     }
 }

@@ -1050,7 +1050,7 @@ internal static class Trace
         return w + dist * new Vector3(
             (float)(Math.Sin(dn) * Math.Sin(0.568562 * dn)),
             k * (float)(Math.Sin(dk) * Math.Sin(0.457431 * dk)),
-            (float)(Math.Sin(dr) * Math.Sin(0.642344 * dn)));
+            (float)(Math.Sin(dr) * Math.Sin(0.642344 * dr)));
     }
 
     /// <summary>A renderer's mesh in world space, with a material per triangle. Without rippling

@@ -66,6 +66,34 @@ public class PanelTests
     }
 
     [Fact]
+    public void PanelThatThrowsStaysOffUntilANewHud()
+    {
+        Game.Clean();
+        // an image without a RectTransform in the build menu makes the panel's build throw
+        var broken = new GameObject("Broken");
+        broken.transform.SetParent(Hud.instance.m_buildUi.transform, false);
+        broken.AddComponent<UnityEngine.UI.Image>().sprite = Jotunn.Managers.GUIManager.Instance.ValheimControlResources.standard;
+        NewHud();
+        string shown;
+        try { shown = Game.Run("select elder_wunjo painted", "menu open", "wait 0.2", "status", "menu close"); }
+        finally { NewHud("Broken"); }
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(shown, "panel is off this session"));
+        Assert.DoesNotContain("panel Painted", shown);
+        Assert.Contains("panel Painted", Game.Run("menu open", "status", "menu close"));
+    }
+
+    /// <summary>A new session's Hud: a copy of the current one, without the mod's panel or the named child.</summary>
+    private static void NewHud(string drop = "PotatoPainter_Panel")
+    {
+        GameObject gui = Hud.instance.gameObject;
+        GameObject copy = Object.Instantiate(gui);
+        foreach (Transform t in copy.GetComponentsInChildren<Transform>(true))
+            if (t.name == "PotatoPainter_Panel" || t.name == drop) Object.Destroy(t.gameObject);
+        Object.Destroy(gui);
+        Loop.Step();
+    }
+
+    [Fact]
     public void SettingsLoadTheCurrentAndTheOlderFormat()
     {
         _ = Game.StartLog;
