@@ -234,21 +234,21 @@ internal static class Trace
                         }
                 }
 
-            var c = f.Normal;
-            var g = 0.25f + size * 0.25f;
-            var radius = size * 0.75f + g;
+            var n = f.Normal;
+            var g0 = 0.25f + size * 0.25f;
+            var radius = size * 0.75f + g0;
 
-            Plane plane = f.Tree ? new Plane { On = true, Point = f.Center, Normal = c, Band = size * 0.35f + 0.05f } : default;
+            Plane plane = f.Tree ? new Plane { On = true, Point = f.Center, Normal = n, Band = size * 0.35f + 0.05f } : default;
             j.nearRef = j.hosts.Select(h => Near(h.Reference, f.Center, radius)).ToArray();
 
             var best = float.MaxValue;
             // CenterHost is the host whose nearby reference surface lies nearest below the raised
             // centre. On a tree stroke only hits inside the plane band count.
             for (var k = 0; k < j.hosts.Count; k++)
-                if (Cast(j.nearRef[k], f.Center + c * g, -c, g * 2f, plane,
+                if (Cast(j.nearRef[k], f.Center + n * g0, -n, g0 * 2f, plane,
                     out var hit, out _, out _, out _, out _)
-                    && Vector3.Distance(f.Center + c * g, hit) < best)
-                { best = Vector3.Distance(f.Center + c * g, hit); j.Built.CenterHost = j.hosts[k].Root; }
+                    && Vector3.Distance(f.Center + n * g0, hit) < best)
+                { best = Vector3.Distance(f.Center + n * g0, hit); j.Built.CenterHost = j.hosts[k].Root; }
             return j;
         }
 
@@ -259,8 +259,8 @@ internal static class Trace
             var f = F;
             var size = Size; var lift = Lift; var preview = Preview;
             var n = f.Normal;
-            var g = f.Up;
-            var side = Vector3.Cross(n, g);
+            var up = f.Up;
+            var side = Vector3.Cross(n, up);
             Plane plane = f.Tree ? new Plane { On = true, Point = f.Center, Normal = n, Band = size * 0.35f + 0.05f } : default;
             // Roughly one sample every 3 cm, clamped to 16..96 segments. Size 1 gives 33 segments
             // and 34 × 34 = 1156 samples; size 0.3 is raised to 16 and size 3 is lowered to 96.
@@ -278,7 +278,7 @@ internal static class Trace
                     var u = (float)t / segments;
                     var v = (float)i / segments;
                     var id = i * (segments + 1) + t;
-                    sp[id] = f.Center + side * ((u - 0.5f) * size) + g * ((v - 0.5f) * size) + n * g0;
+                    sp[id] = f.Center + side * ((u - 0.5f) * size) + up * ((v - 0.5f) * size) + n * g0;
                 }
 
             // Cast indexes are built lazily per surface list and span the grid's corners and centre.
@@ -422,7 +422,7 @@ internal static class Trace
                     // the surface they came from.
                     for (var k = 0; k < vertexGrid && allOnHostR; k++)
                         if (ok[k] && !ReferenceEquals(hostR[k], hostSharedR)) allOnHostR = false;
-                    sheets.Add(new Sheet { K = hh, Lv = lv, Verts = verts, Normals = normals, Bary = bary,
+                    sheets.Add(new Sheet { HostIndex = hh, Lv = lv, Verts = verts, Normals = normals, Bary = bary,
                         Ok = ok, Uv2 = uv2, Corners = corners, Tri = tri.ToArray(), Owner = owner,
                         HostMat = hostMat, HostR = hostSharedR, HostSurface = hostSurface, AllOnHostR = allOnHostR });
                 }
@@ -457,7 +457,7 @@ internal static class Trace
             foreach (var sh in sheets)
             {
             var lv = sh.Lv;
-            var k = sh.K;
+            var k = sh.HostIndex;
             var verts = sh.Verts;
             var normals = sh.Normals;
             var ok = sh.Ok;
@@ -560,25 +560,25 @@ internal static class Trace
                 // A swaying host gets a bender that rewrites the sheet from the host's mesh.
                 if (viaHost)
                 {
-                    var painted = hostR.GetComponent<MeshFilter>().sharedMesh;
-                    var paintedUv = painted.uv2;
+                    var hostMesh = hostR.GetComponent<MeshFilter>().sharedMesh;
+                    var hostUv2 = hostMesh.uv2;
                     // UV2 is handed on only when there is one entry per host vertex.
-                    if (paintedUv == null || paintedUv.Length != painted.vertexCount) paintedUv = null;
+                    if (hostUv2 == null || hostUv2.Length != hostMesh.vertexCount) hostUv2 = null;
                     // The lift is given in world units; convert it by the host's average scale.
-                    var pl = hostR.transform.lossyScale;
+                    var scale = hostR.transform.lossyScale;
                     // Scale (2, 2, 2) gives 2, so a lift of 0.02 becomes 0.01 in host space. The
                     // Max keeps a zero scale from dividing by zero.
-                    var ln = (Mathf.Abs(pl.x) + Mathf.Abs(pl.y) + Mathf.Abs(pl.z)) / 3f;
+                    var meanScale = (Mathf.Abs(scale.x) + Mathf.Abs(scale.y) + Mathf.Abs(scale.z)) / 3f;
                     mesh.MarkDynamic();   // rewritten in place
                     var bd = new Bend.Bender
                     {
                         Mesh = mesh, Host = hostR, Paint = mr, HostMat = hostMat,
-                        HostLocal = painted.vertices, HostUV2 = paintedUv,
+                        HostLocal = hostMesh.vertices, HostUV2 = hostUv2,
                         Corners = corners, Bary = bary, Ok = ok,
-                        LiftLocal = lift / Mathf.Max(ln, 0.0001f),
+                        LiftLocal = lift / Mathf.Max(meanScale, 0.0001f),
                         Buf = (Vector3[])verts.Clone(), Nrm = (Vector3[])normals.Clone(),
-                        Bent = new Vector3[painted.vertexCount],
-                        BentFrame = Enumerable.Repeat(-1, painted.vertexCount).ToArray()
+                        Bent = new Vector3[hostMesh.vertexCount],
+                        BentFrame = Enumerable.Repeat(-1, hostMesh.vertexCount).ToArray()
                     };
                     Bend.All.Add(bd);
                     b.Benders.Add(bd);
@@ -590,8 +590,7 @@ internal static class Trace
                     // SetLODs.
                     var lods = lv.Group.GetLODs();
                     // The stroke and its halo join the renderers of their LOD level.
-                    ref var rs = ref lods[lv.Index];
-                    rs.renderers = lods[lv.Index].renderers.Concat(hmr ? new Renderer[] { mr, hmr } : new Renderer[] { mr }).ToArray();
+                    lods[lv.Index].renderers = lods[lv.Index].renderers.Concat(hmr ? new Renderer[] { mr, hmr } : new Renderer[] { mr }).ToArray();
                     lv.Group.SetLODs(lods);
 
                     // Each renderer added to an LOD level is recorded with its group and level
@@ -607,7 +606,7 @@ internal static class Trace
         /// sample grid.</summary>
         private sealed class Sheet
         {
-            internal int K;
+            internal int HostIndex;
             internal Level Lv;
             internal Vector3[] Verts;
             internal Vector3[] Normals;
