@@ -49,7 +49,7 @@ namespace PotatoPainter
     /// <summary>What that aim said — for Paint to record with it, so it's told apart from another cast.</summary>
     private static Rune aimRune;
     private static bool aimEtched;
-    private static float aimSize = 0.5f;
+    private static float aimSize = DefaultSize;
     private static Color aimCol, aimGlow;
     private static bool aimLit, aimCut;
     /// <summary>How near a stroke a cast counts as adding to what's already there rather than stacking on top of it, as a share of the smaller rune.</summary>
@@ -460,7 +460,7 @@ namespace PotatoPainter
         if (lit)
         {
           RuneLight.Setup(previewLight, size, glow);
-          previewLight.transform.position = aim.Center + aim.Normal * RepeatShare;
+          previewLight.transform.position = aim.Center + aim.Normal * RuneLight.Off;
         }
       }
       // The grass under the ghost is cut only once the aim has settled, so the patch follows where the rune is right now.

@@ -18,7 +18,7 @@ namespace PotatoPainter
         /// <summary>
         /// Row order is fixed: 0 hue, 1 saturation, 2 brightness or glow, 3 size.
         /// </summary>
-        private static readonly Panel.Row[] rows = new Panel.Row[4];
+        private static readonly Row[] rows = new Row[4];
         /// <summary>
         /// GetCurrentTagButton is not public, so it is bound once through Harmony as a delegate.
         /// </summary>
@@ -92,8 +92,8 @@ namespace PotatoPainter
         // tab, the selected piece does.
         private static bool EtchedShown(Player player)
         {
-            GameObject shown = Hud.instance != null && Hud.instance.m_buildUi != null ? CurrentTagButton(Hud.instance.m_buildUi) : null;
-            BuildUiTagButton tag = shown != null ? shown.GetComponent<BuildUiTagButton>() : null;
+            GameObject tagButton = Hud.instance != null && Hud.instance.m_buildUi != null ? CurrentTagButton(Hud.instance.m_buildUi) : null;
+            BuildUiTagButton tag = tagButton != null ? tagButton.GetComponent<BuildUiTagButton>() : null;
             string name = tag != null ? (tag.m_displayName ?? "").ToLowerInvariant() : "";
             // Only a suffix of the lowercased tab name is matched. Any other tab name falls
             // through to the selected piece.
@@ -115,9 +115,9 @@ namespace PotatoPainter
             for (int i = 0; i < 4; i++) rows[i].Label.text = names[i];
             Range(rows[0].Slider, 0f, 1f, etched ? Settings.EtchH : Settings.PaintH);
             Range(rows[1].Slider, 0f, 1f, etched ? Settings.EtchS : Settings.PaintS);
-            if (etched) Range(rows[2].Slider, 0.25f, 1f, Settings.Glow);
+            if (etched) Range(rows[2].Slider, Settings.GlowMin, Settings.GlowMax, Settings.Glow);
             else Range(rows[2].Slider, 0f, 1f, Settings.PaintV);
-            Range(rows[3].Slider, 0.25f, 2f, Settings.Size);
+            Range(rows[3].Slider, Settings.SizeMin, Settings.SizeMax, Settings.Size);
             syncing = false;
             Refresh();
         }
@@ -193,7 +193,7 @@ namespace PotatoPainter
             // The glow slider runs from 0.25 to 1, and the lerp maps each strip pixel to the
             // matching slider value. For example, the middle pixel is 0.625, then scaled by the
             // cap.
-            if (etched) Paint(rows[2], x => Color.HSVToRGB(hue, saturation, Mathf.Clamp01(Mathf.Lerp(0.25f, 1f, x) * cap)));
+            if (etched) Paint(rows[2], x => Color.HSVToRGB(hue, saturation, Mathf.Clamp01(Mathf.Lerp(Settings.GlowMin, Settings.GlowMax, x) * cap)));
             else Paint(rows[2], x => Color.HSVToRGB(hue, saturation, x));
         }
 
@@ -272,19 +272,19 @@ namespace PotatoPainter
             rect.anchoredPosition = new Vector2(12f, 0f);
             rect.sizeDelta = new Vector2(340f, Height);
 
-            Image background_image = panel.AddComponent<Image>();
+            Image backgroundImage = panel.AddComponent<Image>();
             if (background != null)
             {
-                background_image.sprite = background.sprite;
-                background_image.type = background.type;
-                background_image.color = background.color;
-                background_image.material = background.material;
-                background_image.pixelsPerUnitMultiplier = background.pixelsPerUnitMultiplier;
+                backgroundImage.sprite = background.sprite;
+                backgroundImage.type = background.type;
+                backgroundImage.color = background.color;
+                backgroundImage.material = background.material;
+                backgroundImage.pixelsPerUnitMultiplier = background.pixelsPerUnitMultiplier;
             }
-            else background_image.color = new Color(0f, 0f, 0f, 0.75f);
+            else backgroundImage.color = new Color(0f, 0f, 0f, 0.75f);
             // The panel catches pointer events over its whole area, including gaps between
             // controls.
-            background_image.raycastTarget = true;
+            backgroundImage.raycastTarget = true;
 
             float y = 16f;
             title = Text(source, "Title", 16f, y, 308f, 30f);

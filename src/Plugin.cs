@@ -186,21 +186,21 @@ namespace PotatoPainter
                     // the table's picture; a server doesn't make images, the client has the real thing
                     if (!GUIManager.IsHeadless())
                         config.Icon = Look.Icon(rune, etched);
-                    var q = new CustomPiece(etched ? rune.EtchedPrefab : rune.Prefab, true, config);
-                    GameObject g = q.PiecePrefab;
+                    var piece = new CustomPiece(etched ? rune.EtchedPrefab : rune.Prefab, true, config);
+                    GameObject g = piece.PiecePrefab;
                     // the rune draws itself: no collider to stand in a builder's way and no mesh
                     // of its own are left on the piece
                     foreach (Collider c in g.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(c);
                     foreach (MeshRenderer m in g.GetComponentsInChildren<MeshRenderer>(true)) UnityEngine.Object.DestroyImmediate(m);
                     foreach (MeshFilter m in g.GetComponentsInChildren<MeshFilter>(true)) UnityEngine.Object.DestroyImmediate(m);
-                    var painted = g.AddComponent<Paint>();
-                    painted.Art = rune.Art;
-                    painted.Etched = etched;
-                    PieceManager.Instance.AddPiece(q);
+                    var paint = g.AddComponent<Paint>();
+                    paint.Art = rune.Art;
+                    paint.Etched = etched;
+                    PieceManager.Instance.AddPiece(piece);
                 }
                 made++;
             }
-            Log.LogInfo($"Rúnakefli ready: {made} of {Runes.All.Count} designs ({Runes.All.Count(r => r.Row != "Symbols")} runes, {Runes.All.Count(r => r.Row == "Symbols")} symbols), painted and etched.");
+            Log.LogInfo($"Rúnakefli ready: {made} of {Runes.All.Count} designs ({Runes.All.Count(r => r.Row != Runes.Symbols)} runes, {Runes.All.Count(r => r.Row == Runes.Symbols)} symbols), painted and etched.");
         }
 
         void Update()
@@ -488,6 +488,6 @@ namespace PotatoPainter
         /// For example, Row "Symbols" with etched gives "Symbols: Etched"; any other row with
         /// painted gives "Runes: Painted".
         /// </summary>
-        internal string Tab(bool etched) => (Row == "Symbols" ? "Symbols" : "Runes") + (etched ? ": Etched" : ": Painted");
+        internal string Tab(bool etched) => (Row == Runes.Symbols ? "Symbols" : "Runes") + (etched ? ": Etched" : ": Painted");
     }
 }
