@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace PotatoPainter;
@@ -66,8 +65,7 @@ internal static class Bend
         Vector3 flat = v + sway;
         // A point at the origin that the sway leaves there cannot be normalized, so it is kept as
         // it was.
-        sway = (flat.sqrMagnitude > 1e-12f ? flat.normalized * rad : v) + Flutter(v, t2, uv2, m, t, w1, w2, alpha);
-        return sway;
+        return (flat.sqrMagnitude > 1e-12f ? flat.normalized * rad : v) + Flutter(v, t2, uv2, m, t, w1, w2, alpha);
     }
 
     // The foliage flutter, once for each of the two wind frames and blended by alpha.

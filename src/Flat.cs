@@ -63,11 +63,11 @@ internal static class Flat
         // A renderer with nothing rippled is not recorded, so releasing it later does nothing.
         if (!any) return false;
         // VPO's component for the object is switched off while it is held, or it keeps drawing the original materials.
-        var old = VpoOf(r);
+        var vpo = VpoOf(r);
         // Only the first hold on a shared component switches it off.
-        if (old) { vpoOff.TryGetValue(old, out int n0); vpoOff[old] = n0 + 1; if (n0 == 0) old.enabled = false; }
+        if (vpo) { vpoOff.TryGetValue(vpo, out int n0); vpoOff[vpo] = n0 + 1; if (n0 == 0) vpo.enabled = false; }
         r.sharedMaterials = flat;
-        held[r] = (saved, 1, old);
+        held[r] = (saved, 1, vpo);
         return true;
     }
 

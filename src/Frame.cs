@@ -1,7 +1,4 @@
-using System;
-using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace PotatoPainter;
 

@@ -101,10 +101,10 @@ internal static class Grass
             // GetType can throw for some loaded assemblies. Those are skipped.
             try { gpu = asm.GetType("ValheimMods.Shared.GpuGrass", false); }
             catch { continue; }
-            System.Reflection.FieldInfo checked_ = gpu?.GetField("_foreignChecked",
-                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-            if (checked_ == null || checked_.FieldType != typeof(ClutterSystem)) continue;
-            checked_.SetValue(null, null);
+            FieldInfo foreignChecked = gpu?.GetField("_foreignChecked",
+                BindingFlags.Static | BindingFlags.NonPublic);
+            if (foreignChecked == null || foreignChecked.FieldType != typeof(ClutterSystem)) continue;
+            foreignChecked.SetValue(null, null);
             found = true;
         }
         if (!found && !warned)

@@ -345,20 +345,20 @@ internal static class Ground
     private static float Interpolate(float[] u, float[] v, float[] dy, int[] idx, int n, List<int>[] bins, Vector2 p)
     {
         // A coordinate of exactly 1 gives bin 8, which is out of range and goes to the full scan.
-        int bu = (int)Mathf.Floor(p.x * BinN), bv = (int)Mathf.Floor(p.y * BinN);
-        if (bu >= 0 && bv >= 0 && bu < BinN && bv < BinN)
+        int binU = (int)Mathf.Floor(p.x * BinN), binV = (int)Mathf.Floor(p.y * BinN);
+        if (binU >= 0 && binV >= 0 && binU < BinN && binV < BinN)
         {
-            List<int> bin = bins[bv * BinN + bu];
+            List<int> bin = bins[binV * BinN + binU];
             if (bin != null)
             {
                 foreach (int i in bin)
                 {
                     int ia = idx[i], ib = idx[i + 1], ic = idx[i + 2];
-                    float au = u[ia], av = v[ia], bu_ = u[ib], bv_ = v[ib], cu = u[ic], cv = v[ic];
-                    float denom = (bv_ - cv) * (au - cu) + (cu - bu_) * (av - cv);
+                    float au = u[ia], av = v[ia], bu = u[ib], bv = v[ib], cu = u[ic], cv = v[ic];
+                    float denom = (bv - cv) * (au - cu) + (cu - bu) * (av - cv);
                     // Degenerate triangles are skipped to avoid dividing by zero.
                     if (Mathf.Abs(denom) < 1e-12f) continue;
-                    float bA = ((bv_ - cv) * (p.x - cu) + (cu - bu_) * (p.y - cv)) / denom;
+                    float bA = ((bv - cv) * (p.x - cu) + (cu - bu) * (p.y - cv)) / denom;
                     float bB = ((cv - av) * (p.x - cu) + (au - cu) * (p.y - cv)) / denom;
                     float bC = 1f - bA - bB;
                     // The first containing triangle wins. Neighbours sharing an edge interpolate

@@ -344,13 +344,13 @@ namespace PotatoPainter
             const int Size = 64;
             var icon = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { name = "PotatoPainter icon " + rune.Art };
             Color tint = etched ? new Color(1f, 0.55f, 0.2f) : new Color(0.86f, 0.34f, 0.18f);
-            float[] source_alpha = new float[Size * Size];
+            float[] sourceAlpha = new float[Size * Size];
             for (int y = 0; y < Size; y++)
             {
                 for (int x = 0; x < Size; x++)
                 {
                     // Samples at texel centres, (x + 0.5) / 64.
-                    source_alpha[y * Size + x] = source.GetPixelBilinear((x + 0.5f) / Size, (y + 0.5f) / Size).a;
+                    sourceAlpha[y * Size + x] = source.GetPixelBilinear((x + 0.5f) / Size, (y + 0.5f) / Size).a;
                 }
             }
             var alpha = new float[Size * Size];
@@ -376,7 +376,7 @@ namespace PotatoPainter
                                 weight += w;
                                 if (sx >= 0 && sx < Size && sy >= 0 && sy < Size)
                                 {
-                                    sum += source_alpha[sy * Size + sx] * w;
+                                    sum += sourceAlpha[sy * Size + sx] * w;
                                 }
                             }
                         }
@@ -390,7 +390,7 @@ namespace PotatoPainter
             for (int i = 0; i < pixels.Length; i++)
             {
                 // The maximum keeps the art's own alpha wherever it exceeds the halo.
-                float a = Mathf.Max(source_alpha[i], alpha[i]);
+                float a = Mathf.Max(sourceAlpha[i], alpha[i]);
                 pixels[i] = new Color(tint.r, tint.g, tint.b, a);
             }
             icon.SetPixels(pixels);

@@ -35,9 +35,8 @@ namespace PotatoPainter
       if (painted) Color.RGBToHSV(Look.RedOchre, out PaintH, out PaintS, out PaintV);
       if (etched)
       {
-        float v;
         // Ember's brightness is thrown away; the glow colour is always built at value 1.
-        Color.RGBToHSV(Look.Ember, out EtchH, out EtchS, out v);
+        Color.RGBToHSV(Look.Ember, out EtchH, out EtchS, out _);
         Glow = 1f;
         Light = true;
       }

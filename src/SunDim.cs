@@ -30,8 +30,8 @@ namespace PotatoPainter
             {
                 // Saturation up to 0.5 reads the pale row. Above that it blends toward the
                 // saturated row, so 0.75 lands halfway.
-                float detune = AtHue(t[bl][0], h), peak = AtHue(t[bl][1], h);
-                return sat < 0.5f ? peak : Mathf.Lerp(peak, detune, (sat - 0.5f) * 2f);
+                float saturated = AtHue(t[bl][0], h), pale = AtHue(t[bl][1], h);
+                return sat < 0.5f ? pale : Mathf.Lerp(pale, saturated, (sat - 0.5f) * 2f);
             }
             share = Mathf.Clamp01(share);
             // Reciprocals: a table value of 0.8 becomes 1.25, and a value of 1 adds nothing.
